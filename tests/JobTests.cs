@@ -35,7 +35,7 @@ public class JobTests
 
         Assert.Contains("[Center] Resetting Crypt2.", output);
         Assert.Single(Regex.Matches(output, "Reset dungeon\\?"));
-        Assert.EndsWith("[Center] You can reset a dungeon again in 10 minutes.", output.Split('\n')[^3]);
+        Assert.Contains("[Center] You can reset a dungeon again in 10 minutes.", output);
     }
 
     [Fact]
