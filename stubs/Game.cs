@@ -77,7 +77,7 @@ public class Player : Humanoid
 
 public class MessageHud
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center = 2 }
 }
 
 public class Chat
