@@ -12,11 +12,13 @@ public static class Host
 {
     static readonly ItemDrop.ItemData[] Kit = { Item("sword", OneHandedWeapon), Item("axe", OneHandedWeapon), Item("shield", Shield) };
     static Player? _player;
+    static long _id;
 
     /// <summary>Starts this machine as host, server or client, and returns what runs one host action.</summary>
     public static Action<string> Boot(string role, string? config, long id)
     {
         if (role != "host") ManualLogSource.Machine = $"[{role}] ";
+        _id = id;
         ZNet.instance = new ZNet(role != "client");
         ZRoutedRpc.instance = new ZRoutedRpc(id);
         ZoneSystem.instance = new ZoneSystem();
@@ -68,8 +70,9 @@ public static class Host
             case "wait":
                 for (var end = Time.time + Number(rest); Time.time < end;) MonoBehaviour.RunFrame();
                 break;
+            case "join": ZRoutedRpc.instance = new ZRoutedRpc(_id); goto case "peer";
             case "peer": ZRoutedRpc.instance!.AddPeer(long.Parse(rest)); break;
-            default: Console.WriteLine("Actions: chat TEXT, yes, no, equip sword|axe|shield, move X Z, grave, piece, terrain, visitor, wait SECONDS"); break;
+            default: Console.WriteLine("Actions: chat TEXT, yes, no, equip sword|axe|shield, move X Z, grave, piece, terrain, visitor, wait SECONDS, join SERVER"); break;
         }
         MonoBehaviour.RunFrame();
     }
