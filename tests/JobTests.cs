@@ -46,4 +46,13 @@ public class JobTests
         Assert.Contains("[client] [Info   :Location Reset] Reset Crypt2", output);
         Assert.Contains("[Center] You can reset a dungeon again in 10 minutes.", output);
     }
+
+    [Fact]
+    public void Client_that_joins_a_new_session_gets_its_replies_and_waits_for_its_rules()
+    {
+        var output = Run("join 1\nchat resetdungeon\njoin 3\nchat resetdungeon\n", "--client");
+
+        Assert.Contains("[client] [Info   :Location Reset] Reset Crypt2", output);
+        Assert.Contains("[Center] Still waiting on the server for dungeon reset rules.", output);
+    }
 }

@@ -32,7 +32,7 @@ static class LocationResetPlayer
     static ConfigEntry<int>? _cooldownMinutes;
     static ConfigEntry<string>? _confirmation;
     static ConfigEntry<float>? _searchRadius;
-    static bool _rpc;
+    static ZRoutedRpc? _rpc;
     static bool _policyRequested;
     static bool _policyMissing;
     static bool _popup;
@@ -149,12 +149,15 @@ static class LocationResetPlayer
 
     internal static void EnsureRpc()
     {
-        if (_rpc || ZRoutedRpc.instance == null) return;
+        if (_rpc == ZRoutedRpc.instance || ZRoutedRpc.instance == null) return;
         ZRoutedRpc.instance.Register<bool, int, int, float>(PolicyRpc, OnPolicy);
         ZRoutedRpc.instance.Register(PolicyRequestRpc, new Action<long>(OnPolicyRequest));
         ZRoutedRpc.instance.Register(ConsumeRpc, new Action<long>(OnConsume));
         ZRoutedRpc.instance.Register<bool, int>(ConsumedRpc, new Action<long, bool, int>(OnConsumed));
-        _rpc = true;
+        _rpc = ZRoutedRpc.instance;
+        _remote = null;
+        _policyRequested = false;
+        _policyMissing = false;
     }
 
     internal static void SendPolicy(long peerId)
