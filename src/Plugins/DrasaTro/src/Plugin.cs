@@ -8,7 +8,7 @@ namespace DrasaTro;
 /// DrasaTro's BepInEx entry: binds the settings, finds Venture Location Reset and applies the Harmony patches.
 /// </summary>
 [BepInPlugin(Guid, "DrasaTro", "1.0.0")]
-[BepInDependency("com.orianaventure.mod.LocationReset", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(LocationResetPlayer.LocationResetGuid, BepInDependency.DependencyFlags.SoftDependency)]
 public class Plugin : BaseUnityPlugin
 {
     const string Guid = "com.drasa.DrasaTro";

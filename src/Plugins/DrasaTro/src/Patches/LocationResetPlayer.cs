@@ -16,7 +16,7 @@ namespace DrasaTro;
 /// </summary>
 static class LocationResetPlayer
 {
-    const string PluginGuid = "com.orianaventure.mod.LocationReset";
+    internal const string LocationResetGuid = "com.orianaventure.mod.LocationReset";
     const string DungeonSplitterGuid = "dungeon_splitter";
     const string PolicyRpc = "DrasaTro.DungeonReset.Policy";
     const string PolicyRequestRpc = "DrasaTro.DungeonReset.PolicyRequest";
@@ -109,7 +109,7 @@ static class LocationResetPlayer
     static void BindReset()
     {
         ResetReady = false;
-        if (!Chainloader.PluginInfos.TryGetValue(PluginGuid, out var info) || info.Instance == null)
+        if (!Chainloader.PluginInfos.TryGetValue(LocationResetGuid, out var info) || info.Instance == null)
         {
             Plugin.Log.LogInfo("Venture Location Reset is not loaded. Player dungeon reset is idle.");
             return;
