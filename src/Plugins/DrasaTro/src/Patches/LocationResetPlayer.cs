@@ -27,7 +27,7 @@ static class LocationResetPlayer
     static readonly CooldownLedger Ledger = new();
     static Plugin? _plugin;
     static MethodInfo? _tryReset;
-    static PropertyInfo? _instance;
+    static PropertyInfo? _instanceProperty;
     static ConfigEntry<bool>? _enabled;
     static ConfigEntry<int>? _cooldownMinutes;
     static ConfigEntry<string>? _confirmation;
@@ -115,9 +115,9 @@ static class LocationResetPlayer
             return;
         }
         var type = info.Instance.GetType().Assembly.GetType("VentureValheim.LocationReset.LocationReset");
-        _instance = type?.GetProperty("Instance", BindingFlags.Public | BindingFlags.Static);
+        _instanceProperty = type?.GetProperty("Instance", BindingFlags.Public | BindingFlags.Static);
         _tryReset = type?.GetMethod("TryReset", new[] { typeof(LocationProxy), typeof(int), typeof(bool) });
-        ResetReady = _instance != null && _tryReset != null;
+        ResetReady = _instanceProperty != null && _tryReset != null;
         if (ResetReady) Plugin.Log.LogInfo("Player dungeon reset is available.");
         else Plugin.Log.LogWarning("Venture Location Reset is loaded, but TryReset could not be found.");
     }
@@ -394,12 +394,12 @@ static class LocationResetPlayer
 
     static void Finish(DungeonCandidate target)
     {
-        if (target.Proxy == null || _tryReset == null || _instance == null)
+        if (target.Proxy == null || _tryReset == null || _instanceProperty == null)
         {
             Say("The dungeon reset failed.");
             return;
         }
-        var instance = _instance.GetValue(null);
+        var instance = _instanceProperty.GetValue(null);
         if (instance == null)
         {
             Say("The dungeon reset failed.");
@@ -507,9 +507,9 @@ static class LocationResetPlayer
     static float DungeonRadius(DungeonGenerator generator)
     {
         var size = generator.m_zoneSize;
-        var half = size.x / 2f;
+        var halfWidth = size.x / 2f;
         var halfDepth = size.z / 2f;
-        return Mathf.Sqrt(half * half + halfDepth * halfDepth);
+        return Mathf.Sqrt(halfWidth * halfWidth + halfDepth * halfDepth);
     }
 
     static void Scan(DungeonCandidate target)
