@@ -151,9 +151,9 @@ static class LocationResetPlayer
     {
         if (_rpc == ZRoutedRpc.instance || ZRoutedRpc.instance == null) return;
         ZRoutedRpc.instance.Register<bool, int, int, float>(PolicyRpc, OnPolicy);
-        ZRoutedRpc.instance.Register(PolicyRequestRpc, new Action<long>(OnPolicyRequest));
-        ZRoutedRpc.instance.Register(ConsumeRpc, new Action<long>(OnConsume));
-        ZRoutedRpc.instance.Register<bool, int>(ConsumedRpc, new Action<long, bool, int>(OnConsumed));
+        ZRoutedRpc.instance.Register(PolicyRequestRpc, OnPolicyRequest);
+        ZRoutedRpc.instance.Register(ConsumeRpc, OnConsume);
+        ZRoutedRpc.instance.Register<bool, int>(ConsumedRpc, OnConsumed);
         _rpc = ZRoutedRpc.instance;
         _remote = null;
         _policyRequested = false;
@@ -539,7 +539,7 @@ static class LocationResetPlayer
                 continue;
             }
             var built = root.GetComponent<Piece>();
-            if (built != null && built.GetCreator() != 0L)
+            if (built != null && built.GetCreator() != 0)
             {
                 piece = true;
                 continue;
