@@ -25,8 +25,8 @@ public enum ResetDecision
 public static class LocationResetRules
 {
     const string Command = "resetdungeon";
-    const float MinSearchRadius = 1f;
-    const float MaxSearchRadius = 100f;
+    public const float MinSearchRadius = 1f;
+    public const float MaxSearchRadius = 100f;
     static readonly string[] ConfirmationValues = { "Always", "On nearby activity", "Never" };
 
     public static bool IsResetDungeonCommand(string? text) =>

@@ -102,7 +102,7 @@ static class LocationResetPlayer
                 new AcceptableValueList<string>("Always", "On nearby activity", "Never")));
         _searchRadius = plugin.Config.Bind("Location reset", "Search radius", 20f,
             new ConfigDescription("How close a player must be to a dungeon entrance, in meters.",
-                new AcceptableValueRange<float>(1f, 100f)));
+                new AcceptableValueRange<float>(LocationResetRules.MinSearchRadius, LocationResetRules.MaxSearchRadius)));
         BindReset();
     }
 
@@ -223,7 +223,7 @@ static class LocationResetPlayer
 
     static void OnPolicy(long sender, bool enabled, int cooldownMinutes, int confirmation, float searchRadius)
     {
-        if (confirmation < 0 || confirmation > 2) confirmation = (int)ConfirmationMode.OnNearbyActivity;
+        if (confirmation < 0 || confirmation > (int)ConfirmationMode.Never) confirmation = (int)ConfirmationMode.OnNearbyActivity;
         _remote = new Rules(enabled, Math.Max(0, cooldownMinutes), (ConfirmationMode)confirmation,
             LocationResetRules.ClampSearchRadius(searchRadius));
         _policyMissing = false;
