@@ -4,8 +4,8 @@ using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
 
-/// <summary>Each job run through the example, as a user runs it: host actions on standard input, output read back.</summary>
-public class JobTests
+/// <summary>Each feature run through the example, as a user runs it: host actions on standard input, output read back.</summary>
+public class ExampleTests
 {
     static string Run(string input, params string[] options)
     {
